@@ -58,8 +58,8 @@ internal static class Program {
                 if (!Path.GetFullPath(visible).Equals(bundle, StringComparison.OrdinalIgnoreCase)) {
                     Paths.CopyAtomic(bundle, visible);
                 }
-                // The worker file name comes from a hash of the current exe path. A different
-                // bundle path gets its own worker copy, and an existing copy is reused.
+                // The worker file name is the hash of the current exe's content. A different
+                // build gets its own worker copy, and an existing copy is reused.
                 string worker = Paths.Under(root, ".evvofen-update/workers/" + Paths.Hash(bundle) + ".exe");
                 Directory.CreateDirectory(Path.GetDirectoryName(worker));
                 if (!File.Exists(worker)) {
