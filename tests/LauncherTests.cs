@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using EvvoFen;
 using EvvoFen.Stubs;
@@ -53,5 +54,38 @@ public class LauncherTests {
         var updater=new Updater(root,new Settings{manifestUrl=Serve(content)+"static/manifest.json"},new Transport(root));
         Assert.Throws<InvalidDataException>(()=>updater.Run(false));
         Assert.Equal("old!",File.ReadAllText(Path.Combine(root,"NSCUSTOM.game.exe"))); Assert.False(File.Exists(Path.Combine(updater.State,"pending.json")));
+    }
+
+    static AssetCache Cache(string install,Settings settings,params string[] files){
+        var catalogue=new Manifest(); foreach(var f in files) catalogue.files.Add(new Entry{path=f.Split('=')[0],size=f.Length-f.IndexOf('=')-1,sha256=Paths.TextHash(f.Substring(f.IndexOf('=')+1))});
+        Json.Save(Path.Combine(install,"launcher","asset-index.json"),catalogue); return new AssetCache(install,Folder(),settings,new Transport(install));
+    }
+
+    [Fact] public void BridgeServesACheckedDownloadAndRefusesARequestWithoutTheToken(){
+        var content=Folder(); var install=Folder(); Write(content,"assets/swfpanels/p.swf","FWS panel");
+        var settings=new Settings{assetBaseUrl=Serve(content)+"assets/"};
+        using(var bridge=new CacheBridge(install,Cache(install,settings,"swfpanels/p.swf=FWS panel"),settings)){
+            var url=Json.Read<Dictionary<string,object>>(Path.Combine(install,".evvofen-update","bridge.json"))["baseUrl"].ToString();
+            Assert.Equal("FWS panel",new WebClient().DownloadString(url+"asset/swfpanels/p.swf"));
+            var refused=Assert.Throws<WebException>(()=>new WebClient().DownloadString(url.Substring(0,url.IndexOf('/',7)+1)+"asset/swfpanels/p.swf"));
+            Assert.Equal(HttpStatusCode.Forbidden,((HttpWebResponse)refused.Response).StatusCode);
+        }
+    }
+
+    [Fact] public void ADownloadWhoseHashDiffersIsRefusedAndTheOlderValidCopyKept(){
+        var content=Folder(); var install=Folder(); Write(content,"assets/items/a.txt","first");
+        var server=Serve(content); var settings=new Settings{assetBaseUrl=server+"assets/",manifestUrl=server+"manifest.json"};
+        var cache=Cache(install,settings,"items/a.txt=first"); var file=cache.Get("items/a.txt","",false);
+        Assert.Throws<InvalidDataException>(()=>cache.Get("items/a.txt",Paths.TextHash("second"),false));
+        Assert.Equal("first",File.ReadAllText(file)); Assert.Equal(file,cache.Get("items/a.txt","",false));
+    }
+
+    [Fact] public void TrimDeletesTheLeastRecentlyUsedUntilTheCacheFits(){
+        var install=Folder(); var files=new[]{"a","b","c"}.Select(n=>"swfpanels/"+n+".txt="+new string(n[0],512*1024)).ToArray();
+        foreach(var f in files) Write(install,f.Split('=')[0],f.Split('=')[1]);
+        var cache=Cache(install,new Settings{cacheLimitMB=1},files);
+        var cached=files.Select(f=>cache.Get(f.Split('=')[0],"",false)).ToArray(); cache.Get("swfpanels/a.txt","",false);
+        cache.Trim();
+        Assert.True(File.Exists(cached[0])); Assert.False(File.Exists(cached[1])); Assert.True(File.Exists(cached[2]));
     }
 }
