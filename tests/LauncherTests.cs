@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Net;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using EvvoFen;
 using EvvoFen.Stubs;
 using Xunit;
@@ -87,5 +91,30 @@ public class LauncherTests {
         var cached=files.Select(f=>cache.Get(f.Split('=')[0],"",false)).ToArray(); cache.Get("swfpanels/a.txt","",false);
         cache.Trim();
         Assert.True(File.Exists(cached[0])); Assert.False(File.Exists(cached[1])); Assert.True(File.Exists(cached[2]));
+    }
+
+    static string Frame(Stream pipe){ var head=new byte[8]; Fill(pipe,head); var body=new byte[BitConverter.ToInt32(head,4)]; Fill(pipe,body); return BitConverter.ToInt32(head,0)+" "+Encoding.UTF8.GetString(body); }
+    static void Fill(Stream pipe,byte[] data){ for(int at=0,n;at<data.Length;at+=n) if((n=pipe.Read(data,at,data.Length-at))==0) throw new EndOfStreamException(); }
+    static void Reply(Stream pipe,string json){ var body=Encoding.UTF8.GetBytes(json); pipe.Write(BitConverter.GetBytes(1),0,4); pipe.Write(BitConverter.GetBytes(body.Length),0,4); pipe.Write(body,0,body.Length); }
+    static void WithPresence(string prefix,Action<NamedPipeServerStream,DiscordPresence> talk){
+        using(var pipe=new NamedPipeServerStream(prefix+"0",PipeDirection.InOut,1)){
+            var presence=new DiscordPresence(new Settings{discordApplicationId="4242"},42,()=>1234,prefix);
+            Assert.True(Task.Run(()=>{ pipe.WaitForConnection(); var hello=Frame(pipe); Assert.StartsWith("0 ",hello); Assert.Contains("\"client_id\":\"4242\"",hello); Reply(pipe,"{\"evt\":\"READY\"}"); talk(pipe,presence); }).Wait(30000));
+        }
+    }
+
+    [Fact] public void PresenceShakesHandsThenSetsTheActivityAndClearsItOnDispose(){
+        WithPresence("evvofen-test-a-",(pipe,presence)=>{
+            var activity=Frame(pipe); Assert.Contains("SET_ACTIVITY",activity); Assert.Contains("1234 players online",activity);
+            Reply(pipe,"{\"evt\":null}"); presence.Dispose(); Assert.Contains("\"activity\":null",Frame(pipe));
+        });
+    }
+
+    [Fact] public void AnErrorReplyMarksTheActivityRejected(){
+        WithPresence("evvofen-test-b-",(pipe,presence)=>{
+            Frame(pipe); Reply(pipe,"{\"evt\":\"ERROR\"}");
+            for(int i=0;i<50 && presence.Status!="Discord rejected the activity";i++) Thread.Sleep(100);
+            Assert.Equal("Discord rejected the activity",presence.Status); presence.Dispose();
+        });
     }
 }
