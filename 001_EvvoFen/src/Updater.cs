@@ -70,7 +70,6 @@ namespace EvvoFen {
                 done+=e.size;
             }
             if(replacing) Paths.Replace(pending,installed); else Json.Save(installed,manifest);
-            Tell(new ProgressInfo{message="Ready to play",done=1,total=1});
             return true;
         }
         /// <summary>
