@@ -50,13 +50,13 @@ namespace EvvoFen.Stubs {
                 var reader=new StreamReader(ssl,Encoding.ASCII); var target=reader.ReadLine().Split(' ')[1]; string line; while(!string.IsNullOrEmpty(line=reader.ReadLine())){}
                 var path=Uri.UnescapeDataString(target.Split('?')[0].TrimStart('/')); var clientDir=Path.Combine(content,"client");
                 var files=Directory.Exists(clientDir)?Directory.GetFiles(clientDir,"*",SearchOption.AllDirectories):new string[0];
-                byte[] body=null;
-                if(path=="manifest.json") body=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new{files=files.Select(f=>new{path=f.Substring(clientDir.Length+1).Replace('\\','/'),size=new FileInfo(f).Length,sha256=Hash(f)})}));
-                else if(path.StartsWith("files/")){ var match=files.FirstOrDefault(f=>Hash(f)==path.Substring(6)); if(match!=null) body=File.ReadAllBytes(match); }
-                else{ var file=Path.GetFullPath(Path.Combine(content,path)); if(file.StartsWith(content+Path.DirectorySeparatorChar) && File.Exists(file)) body=File.ReadAllBytes(file); }
+                Stream body=null;
+                if(path=="manifest.json") body=new MemoryStream(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new{files=files.Select(f=>new{path=f.Substring(clientDir.Length+1).Replace('\\','/'),size=new FileInfo(f).Length,sha256=Hash(f)})})));
+                else if(path.StartsWith("files/")){ var match=files.FirstOrDefault(f=>Hash(f)==path.Substring(6)); if(match!=null) body=File.OpenRead(match); }
+                else{ var file=Path.GetFullPath(Path.Combine(content,path)); if(file.StartsWith(content+Path.DirectorySeparatorChar) && File.Exists(file)) body=File.OpenRead(file); }
                 Console.WriteLine((body==null?404:200)+" "+target);
                 var head=Encoding.ASCII.GetBytes("HTTP/1.1 "+(body==null?"404 Not Found":"200 OK")+"\r\nContent-Length: "+(body==null?0:body.Length)+"\r\nConnection: close\r\n\r\n");
-                ssl.Write(head); if(body!=null) ssl.Write(body); ssl.Flush();
+                ssl.Write(head); if(body!=null) using(body) body.CopyTo(ssl); ssl.Flush();
             }catch(Exception ex){ Console.WriteLine("error: "+ex.Message); }
         }
     }
