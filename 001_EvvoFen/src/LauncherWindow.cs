@@ -18,7 +18,7 @@ namespace EvvoFen {
   /// </summary>
   public LauncherWindow(string root,Settings settings,bool preview,bool autoPlay=false){this.root=root;this.settings=settings;this.preview=preview;net=new Transport(preview?Path.Combine(Path.GetTempPath(),"evvofen-preview"):root);updater=new Updater(root,settings,net);
    Text="EvvoFen Launcher";ClientSize=new Size(1100,720);MinimumSize=Size;MaximumSize=Size;FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(13,10,23);ForeColor=Color.White;DoubleBuffered=true;AutoScaleMode=AutoScaleMode.Dpi;
-   using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("art.jpg"))art=new Bitmap(s);
+   art=new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("art.jpg"));
    using(Stream s=Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"))Icon=new Icon(s);
    status.SetBounds(30,585,1005,27);status.Font=new Font("Segoe UI",13,FontStyle.Bold);status.BackColor=Color.FromArgb(17,12,27);status.Text=progress.message;Controls.Add(status);
    detail.SetBounds(30,698,1035,18);detail.Font=new Font("Segoe UI",9);detail.ForeColor=Color.FromArgb(192,180,197);detail.BackColor=Color.FromArgb(17,12,27);Controls.Add(detail);

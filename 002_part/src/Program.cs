@@ -19,7 +19,8 @@ internal sealed class SetupWindow : Form {
   ForeColor=Color.White; Font=new Font("Segoe UI",10F);
   using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("app.ico"))Icon=new Icon(s);
   var pic=new PictureBox{Left=0,Top=0,Width=620,Height=250,SizeMode=PictureBoxSizeMode.Zoom};
-  using(var s=Assembly.GetExecutingAssembly().GetManifestResourceStream("art.jpg"))pic.Image=new Bitmap(s);
+  // A bitmap reads from its stream for as long as it lives, so this stream is left open.
+  pic.Image=new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("art.jpg"));
   Controls.Add(pic);
   Controls.Add(new Label{Text="Your ninja world. One small launcher.",Left=24,Top=265,Width=570,Height=30,Font=new Font("Segoe UI",14F,FontStyle.Bold)});
   Controls.Add(new Label{Text="The first launch downloads the core. Extra assets are cached as you play.",Left=24,Top=300,Width=570,Height=25});
