@@ -36,10 +36,10 @@ namespace EvvoFen {
             // digits, or a duplicate path under case-insensitive comparison.
             if(File.Exists(catalogue)){ var m=Json.Read<Manifest>(catalogue); foreach(var e in m.files){ AssetPath(e.path); if(e.size<0 || e.size>134217728 || e.sha256==null || !Regex.IsMatch(e.sha256,"^[0-9a-f]{64}$") || index.ContainsKey(e.path)) throw new Exception("Invalid asset catalogue."); index[e.path]=e; } }
         }
-        static readonly string[] Assets={".swf",".png",".jpg",".jpeg",".mp3",".xml",".json",".txt",".gif"};
+        static readonly string[] Extensions={".swf",".png",".jpg",".jpeg",".mp3",".xml",".json",".txt",".gif"};
         public static string AssetPath(string path){
             Paths.SafeRelative(path);
-            if(!Paths.AssetRoots.Contains(path.Split('/')[0]) || !Assets.Contains(Path.GetExtension(path).ToLowerInvariant())) throw new Exception("Unsupported asset path.");
+            if(!Paths.AssetRoots.Contains(path.Split('/')[0]) || !Extensions.Contains(Path.GetExtension(path).ToLowerInvariant())) throw new Exception("Unsupported asset path.");
             return path;
         }
         public string Get(string path,string version,bool background){
@@ -86,15 +86,15 @@ namespace EvvoFen {
                     var uri=new Uri(Paths.Https(settings.assetBaseUrl.TrimEnd('/')+"/"),escaped+q);
                     // Only when the target is the catalogue hash is the expected size known;
                     // otherwise downloads are capped at 128 MiB.
-                    bool canSeek=entry!=null && desired==entry.sha256;
+                    bool sizeKnown=entry!=null && desired==entry.sha256;
                     try{
-                        net.Download(uri,downloaded,canSeek?entry.size:134217728,null);
-                        if(desired!="" && (Paths.Hash(downloaded)!=desired || (canSeek && new FileInfo(downloaded).Length!=entry.size))) throw new InvalidDataException("Asset differs from the requested version.");
-                    }catch(Exception ex){ if(desired=="" || !(ex is WebException || ex is IOException || ex is InvalidDataException)) throw; try{ net.Download(new Uri(Paths.Https(settings.manifestUrl),"files/"+desired),downloaded,canSeek?entry.size:134217728,null); }catch{ if(ex is InvalidDataException) throw new InvalidDataException("The requested asset version could not be verified.",ex); throw; } }
+                        net.Download(uri,downloaded,sizeKnown?entry.size:134217728,null);
+                        if(desired!="" && (Paths.Hash(downloaded)!=desired || (sizeKnown && new FileInfo(downloaded).Length!=entry.size))) throw new InvalidDataException("Asset differs from the requested version.");
+                    }catch(Exception ex){ if(desired=="" || !(ex is WebException || ex is IOException || ex is InvalidDataException)) throw; try{ net.Download(new Uri(Paths.Https(settings.manifestUrl),"files/"+desired),downloaded,sizeKnown?entry.size:134217728,null); }catch{ if(ex is InvalidDataException) throw new InvalidDataException("The requested asset version could not be verified.",ex); throw; } }
                     long size=new FileInfo(downloaded).Length; string hash=Paths.Hash(downloaded);
                     // Files under 4 bytes are rejected whatever their hash, which also guarantees
                     // the three SWF signature bytes below can be read.
-                    if(size<4 || (desired!="" && hash!=desired) || (canSeek && size!=entry.size)) throw new Exception("Asset verification failed.");
+                    if(size<4 || (desired!="" && hash!=desired) || (sizeKnown && size!=entry.size)) throw new Exception("Asset verification failed.");
                     // SWF files must open with an uncompressed, zlib or LZMA signature: C, F or Z
                     // followed by WS.
                     if(Path.GetExtension(path).Equals(".swf",StringComparison.OrdinalIgnoreCase)){ using(var h=File.OpenRead(downloaded)){ int a=h.ReadByte(),b=h.ReadByte(),c=h.ReadByte(); if(!((a=='C' || a=='F' || a=='Z') && b=='W' && c=='S')) throw new Exception("Invalid SWF asset."); } }
@@ -121,11 +121,11 @@ namespace EvvoFen {
         }
         private void TrimIdle(){
             string m=Path.Combine(root,".metadata"); if(!Directory.Exists(m)) return;
-            var stored=new List<System.Tuple<string,string,long,long>>();
+            var stored=new List<Tuple<string,string,long,long>>();
             foreach(var file in Directory.GetFiles(m,"*.json")){
                 // Sidecars whose file name does not match the hash of their recorded path are
                 // skipped, so a renamed or edited sidecar cannot direct deletion at another file.
-                try{ var meta=Json.Read<CacheMeta>(file); string path=AssetPath(meta.path); if(Path.GetFileNameWithoutExtension(file)!=Paths.TextHash(path.ToLowerInvariant())) continue; string asset=Paths.Under(root,path); if(File.Exists(asset)) stored.Add(System.Tuple.Create(asset,file,new FileInfo(asset).Length,meta.usedUtc)); }catch{}
+                try{ var meta=Json.Read<CacheMeta>(file); string path=AssetPath(meta.path); if(Path.GetFileNameWithoutExtension(file)!=Paths.TextHash(path.ToLowerInvariant())) continue; string asset=Paths.Under(root,path); if(File.Exists(asset)) stored.Add(Tuple.Create(asset,file,new FileInfo(asset).Length,meta.usedUtc)); }catch{}
             }
             long total=stored.Sum(x=>x.Item3); long budget=settings.cacheLimitMB*1024L*1024L;
             // Least recently used assets are deleted first until the total fits the budget. A file
@@ -160,9 +160,9 @@ namespace EvvoFen {
                 // queued.
                 if(!connections.Wait(0)){ client.Close(); continue; }
                 ThreadPool.QueueUserWorkItem(_=>{ try{Serve(client);}finally{connections.Release();} });
-            }catch(System.Net.Sockets.SocketException){ if(stopped) break; }catch(ObjectDisposedException){ break; }
+            }catch(SocketException){ if(stopped) break; }catch(ObjectDisposedException){ break; }
         }
-        private void Serve(System.Net.Sockets.TcpClient client){
+        private void Serve(TcpClient client){
             using(client){
                 client.ReceiveTimeout=5000; client.SendTimeout=30000;
                 var stream=client.GetStream();
@@ -186,8 +186,8 @@ namespace EvvoFen {
                     Interlocked.Exchange(ref lastDemand,DateTime.UtcNow.Ticks);
                     string file=cache.Get(route.Substring(6),v,false);
                     using(var source=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read)){
-                        var head2=Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: "+source.Length+"\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
-                        stream.Write(head2,0,head2.Length); source.CopyTo(stream);
+                        var header=Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/octet-stream\r\nContent-Length: "+source.Length+"\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n");
+                        stream.Write(header,0,header.Length); source.CopyTo(stream);
                     }
                 }catch{ try{ Respond(stream,502,Encoding.UTF8.GetBytes("Asset temporarily unavailable"),"text/plain"); }catch{} }
             }
